@@ -38,8 +38,9 @@ public class Root
 
 public class VersionDownloader : MonoBehaviour
 {
-    private const string fwInfoUrl = "https://updates.example/7000i/info/fw_info.json";
-    private const string dbInfoUrl = "https://updates.example/7000i/info/db_info.json";
+    // The UPDATE_INFO_URL setting, when it is given, points at another update server's info.
+    private static readonly string fwInfoUrl = (Environment.GetEnvironmentVariable("UPDATE_INFO_URL") ?? "https://updates.example/7000i/info/") + "fw_info.json";
+    private static readonly string dbInfoUrl = (Environment.GetEnvironmentVariable("UPDATE_INFO_URL") ?? "https://updates.example/7000i/info/") + "db_info.json";
 
     IEnumerator Start()
     {
