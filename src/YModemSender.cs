@@ -98,34 +98,18 @@ public class YModemSender
     /// </summary>
     private bool SendPacket(byte[] packet)
     {
-        for (int retry = 0; retry < MaxRetries; retry++)
-        {
-            if (IsStop)
-            {
-                Cancel();
-                return false;
-            }
-
-            serialPortManager.Write(packet, 0, packet.Length);
-            int answer = ReadAnswer(ACK);
-            if (answer == ACK)
-            {
-                return true;
-            }
-            if (answer == CAN)
-            {
-                return false;
-            }
-        }
-
-        Debug.LogError("YModem: no acknowledgement, " + name);
-        return false;
+        return Exchange(packet, ACK);
     }
 
     /// <summary>
-    /// Waits for the receiver's 'C'. False on silence, CAN from the device, or IsStop.
+    /// Waits for the receiver's 'C'. False on too long a silence, CAN from the device, or IsStop.
     /// </summary>
     private bool WaitForReceiver()
+    {
+        return Exchange(new byte[0], CRC);
+    }
+
+    private bool Exchange(byte[] packet, byte expected)
     {
         for (int retry = 0; retry < MaxRetries; retry++)
         {
@@ -135,8 +119,9 @@ public class YModemSender
                 return false;
             }
 
-            int answer = ReadAnswer(CRC);
-            if (answer == CRC)
+            serialPortManager.Write(packet, 0, packet.Length);
+            int answer = ReadAnswer(expected);
+            if (answer == expected)
             {
                 return true;
             }
@@ -146,7 +131,7 @@ public class YModemSender
             }
         }
 
-        Debug.LogError("YModem: the device does not answer, " + name);
+        Debug.LogError("YModem: no answer from the device, " + name);
         return false;
     }
 
