@@ -19,9 +19,9 @@ public class SerialTests : IDisposable
     private readonly SerialPortManager host = new SerialPortManager();
 
     [Theory]
-    [InlineData("sleep 60")]
-    [InlineData("head -c 4 >/dev/null; printf 'hello\\nworld\\n'; sleep 60")]
-    [InlineData("head -c 4 >/dev/null; printf '{}\\n{}\\n'; sleep 60")]
+    [InlineData("cat >/dev/null")]
+    [InlineData("head -c 4 >/dev/null; printf 'hello\\nworld\\n'; cat >/dev/null")]
+    [InlineData("head -c 4 >/dev/null; printf '{}\\n{}\\n'; cat >/dev/null")]
     public void ProbeSkipsAPortThatAnswersNothingOrGarbage(string answer)
     {
         using Stub port = new Stub("socat", "pty,link=/dev/ttyUSB0,raw,echo=0", "SYSTEM:" + answer);
