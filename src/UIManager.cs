@@ -535,7 +535,7 @@ public class UIManager : Singleton<UIManager>
     /// <summary>
     /// Order is Course DB, then IMG, then firmware. Each step opens its own port at 921600 baud and
     /// sends a "###n" mode command with 1 s settles before and after. Then the file goes over
-    /// YModem. A failed Send returns false and leaves that port open.
+    /// YModem. A failed Send returns false. Each step closes its port however it ends.
     /// </summary>
     private IEnumerator CoUpdate(bool IsFWUpdateRequired2, bool IsIMGUpdateRequired2, bool IsDBUpdateRequired2)
     {
@@ -549,20 +549,25 @@ public class UIManager : Singleton<UIManager>
                 string fw = FileUtil.GetPathFileType("patch", "*.db");
 
                 SerialPortManager serialPortManager = new SerialPortManager();
-                serialPortManager.Open(SerialPortManager.defaultPortName, 921600);
-                Task.Delay(1000).Wait();
-                var localversionbuf = System.Text.Encoding.UTF8.GetBytes("###3");
-                serialPortManager.Write(localversionbuf, 0, localversionbuf.Length);
-                Task.Delay(1000).Wait();
-
-                YModemSender sender = new YModemSender(serialPortManager, "Course DB");
-                if (!sender.Send(fw))
+                try
                 {
-                    Debug.Log("error");
-                    return false;
-                }
+                    serialPortManager.Open(SerialPortManager.defaultPortName, 921600);
+                    Task.Delay(1000).Wait();
+                    var localversionbuf = System.Text.Encoding.UTF8.GetBytes("###3");
+                    serialPortManager.Write(localversionbuf, 0, localversionbuf.Length);
+                    Task.Delay(1000).Wait();
 
-                serialPortManager.Close();
+                    YModemSender sender = new YModemSender(serialPortManager, "Course DB");
+                    if (!sender.Send(fw))
+                    {
+                        Debug.Log("error");
+                        return false;
+                    }
+                }
+                finally
+                {
+                    serialPortManager.Close();
+                }
             }
 
             if (YModemSender.IsStop)
@@ -578,20 +583,25 @@ public class UIManager : Singleton<UIManager>
                 string fw = FileUtil.GetPathFileType("patch", "*.img");
 
                 SerialPortManager serialPortManager = new SerialPortManager();
-                serialPortManager.Open(SerialPortManager.defaultPortName, 921600);
-                Task.Delay(1000).Wait();
-                var localversionbuf = System.Text.Encoding.UTF8.GetBytes("###2");
-                serialPortManager.Write(localversionbuf, 0, localversionbuf.Length);
-                Task.Delay(1000).Wait();
-
-                YModemSender sender = new YModemSender(serialPortManager, "IMG");
-                if (!sender.Send(fw))
+                try
                 {
-                    Debug.Log("error");
-                    return false;
-                }
+                    serialPortManager.Open(SerialPortManager.defaultPortName, 921600);
+                    Task.Delay(1000).Wait();
+                    var localversionbuf = System.Text.Encoding.UTF8.GetBytes("###2");
+                    serialPortManager.Write(localversionbuf, 0, localversionbuf.Length);
+                    Task.Delay(1000).Wait();
 
-                serialPortManager.Close();
+                    YModemSender sender = new YModemSender(serialPortManager, "IMG");
+                    if (!sender.Send(fw))
+                    {
+                        Debug.Log("error");
+                        return false;
+                    }
+                }
+                finally
+                {
+                    serialPortManager.Close();
+                }
             }
             
             if (YModemSender.IsStop)
@@ -605,20 +615,25 @@ public class UIManager : Singleton<UIManager>
 
                 string fw = FileUtil.GetPathFileType("patch", "*.fw");
                 SerialPortManager serialPortManager = new SerialPortManager();
-                serialPortManager.Open(SerialPortManager.defaultPortName, 921600);
-                var localversionbuf = System.Text.Encoding.UTF8.GetBytes("###1");
-                Task.Delay(1000).Wait();
-                serialPortManager.Write(localversionbuf, 0, localversionbuf.Length);
-                Task.Delay(1000).Wait();
-
-                YModemSender sender = new YModemSender(serialPortManager, "Firmware");
-                if (!sender.Send(fw))
+                try
                 {
-                    Debug.Log("error");
-                    return false;
-                }
+                    serialPortManager.Open(SerialPortManager.defaultPortName, 921600);
+                    var localversionbuf = System.Text.Encoding.UTF8.GetBytes("###1");
+                    Task.Delay(1000).Wait();
+                    serialPortManager.Write(localversionbuf, 0, localversionbuf.Length);
+                    Task.Delay(1000).Wait();
 
-                serialPortManager.Close();
+                    YModemSender sender = new YModemSender(serialPortManager, "Firmware");
+                    if (!sender.Send(fw))
+                    {
+                        Debug.Log("error");
+                        return false;
+                    }
+                }
+                finally
+                {
+                    serialPortManager.Close();
+                }
             }
             if (YModemSender.IsStop)
             {
@@ -641,13 +656,14 @@ public class UIManager : Singleton<UIManager>
                 Debug.LogError(task.Result); // 예외가 발생한 경우 예외 처리
             }
             Debug.LogError(task.Exception); // 예외가 발생한 경우 예외 처리
-            //Update ERROR 띄우기
+            //Update ERROR 띄우기, or Stop when the worker ended on the Stop button
             ModelManager.Instance.ProgressData.Set(new ProgressData
             {
                 Progress = 0,
                 TotalProgress = 0,
-                PatchData = "Error"
+                PatchData = YModemSender.IsStop ? "Stop" : "Error"
             });
+            YModemSender.IsStop = false;
         }
         else
         {

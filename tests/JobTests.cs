@@ -116,6 +116,8 @@ public class JobTests
         player.Type("finish");
         Assert.True(player.Exited(10));
         Assert.Contains("OnApplicationQuit", player.Log);
+        // The Stop branch ran, not the Error branch: each logs its own line.
+        Assert.Contains("DisUpdateButton1 false", player.Log);
     }
 
     [Fact]
