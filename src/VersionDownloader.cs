@@ -223,11 +223,6 @@ public class VersionDownloader : MonoBehaviour
             onCompleted.Invoke(false);
             yield break;
         }
-        foreach (var item in Directory.GetFiles(FileUtil.GetPath("patch"), ext, SearchOption.TopDirectoryOnly))
-        {
-            File.Delete(item);
-            Debug.Log("Deleted: " + item);
-        }
         using (UnityWebRequest www = UnityWebRequest.Get(fileUrl))
         {
             www.downloadHandler = new DownloadHandlerBuffer();
@@ -248,6 +243,12 @@ public class VersionDownloader : MonoBehaviour
                 yield break;
             }
 
+            // The old file goes only once the new one has arrived.
+            foreach (var item in Directory.GetFiles(FileUtil.GetPath("patch"), ext, SearchOption.TopDirectoryOnly))
+            {
+                File.Delete(item);
+                Debug.Log("Deleted: " + item);
+            }
             FileUtil.WriteAllBytes(www.downloadHandler.data, "patch/" + targetFile);
         }
     }

@@ -42,6 +42,17 @@ public class JobTests
     }
 
     [Fact]
+    public void FailedDownloadShowsNetworkNotFoundAndKeepsTheOldPatchFile()
+    {
+        using Stub server = Stub.Serve(out string infoUrl);
+        File.Delete(Path.Combine(Path.GetTempPath(), "update-server-" + new System.Uri(infoUrl).Port, "files/course_1.1.0.db"));
+        string dataPath = Player.NewDataPath();
+        using Player player = new Player(infoUrl, dataPath);
+        player.WaitFor("Network not found / Please connect to the network and use it.");
+        Assert.True(File.Exists(Path.Combine(dataPath, "patch/course_1.0.0.db")));
+    }
+
+    [Fact]
     public void FindsDevicePluggedInLaterAndShowsItsVersionsAgainstThePatch()
     {
         using Stub server = Stub.Serve(out string infoUrl);
