@@ -357,6 +357,7 @@ public class UIManager : Singleton<UIManager>
         }
         else
         {
+            IsFWUpdateRequired = false;
             FirmwareVerText.text = "Firmware Ver " + DeviceVersion.firmware.current_version + " / latest version (" + LocalVersion.firmware.current_version + ")";
         }
 
@@ -370,6 +371,7 @@ public class UIManager : Singleton<UIManager>
         }
         else
         {
+            IsIMGUpdateRequired = false;
             IMGVerText.text = "IMG Ver " + DeviceVersion.image.current_version + " / latest version (" + LocalVersion.image.current_version + ")";
         }
 
@@ -381,14 +383,14 @@ public class UIManager : Singleton<UIManager>
         }
         else
         {
+            IsDBUpdateRequired = false;
             CourseVerText.text = "Course DB " + DeviceVersionInfoDB.current_version + " / latest version (" + LocalVersionInfoDB.current_version + ")";
         }
 
 
 
 
-        // The *UpdateRequired fields are only ever set to true here, never cleared, so an earlier
-        // result carries over into the next OnClickUpdate.
+        // The *UpdateRequired fields hold this check's result for the next OnClickUpdate.
         if (IsUpdateRequired)
         {
             UpdateButton.SetActive(true);

@@ -92,6 +92,7 @@ public class VersionDownloader : MonoBehaviour
         if (!File.Exists(path))
         {
             Debug.LogError("원본 파일이 존재하지 않습니다: " + path);
+            onCompleted.Invoke(false);
             yield break;
         }
 
