@@ -14,12 +14,12 @@ public static class CRC16
         {
             crc <<= 1;
             indata <<= 1;
-            if ((((uint)indata & 0x100) > 0))
+            if ((indata & 0x100) > 0)
                 crc++;
-            if ((((uint)crc & 0x10000) > 0))
+            if ((crc & 0x10000) > 0)
                 crc ^= 0x1021;
         }
-        while (!(((uint)indata & 0x10000) > 0));
+        while (!((indata & 0x10000) > 0));
 
         return (ushort)(crc & 0xffff);
     }
