@@ -17,13 +17,13 @@ public class VersionInfo
 
     public static long GetVersion(string ver)
     {
-        string[] vtion = ver.Split(".");
+        string[] parts = ver.Split(".");
         long val = 0;
-        for (int i = 0; i < vtion.Length; i++)
+        for (int i = 0; i < parts.Length; i++)
         {
-            if (vtion[i] == "0")
+            if (parts[i] == "0")
                 continue;
-            val += (long.Parse(vtion[i]) * (long)Mathf.Pow(100, (vtion.Length - i - 1)));
+            val += (long.Parse(parts[i]) * (long)Mathf.Pow(100, (parts.Length - i - 1)));
         }
 
         return val;
@@ -107,7 +107,7 @@ public class VersionDownloader : MonoBehaviour
     {
         bool IsPatchOk = true;
         string jsonText;
-        bool IsUpateNeedDB;
+        bool IsUpdateNeedDB;
         using (UnityWebRequest request = UnityWebRequest.Get(dbInfoUrl))
         {
             yield return request.SendWebRequest();
@@ -125,8 +125,8 @@ public class VersionDownloader : MonoBehaviour
 
             VersionInfo webVersionInfoDB = JsonUtility.FromJson<VersionInfo>(jsonText);
             var localVersionInfoDB = ModelManager.Instance.LocalVersionInfoDB.Get();
-            IsUpateNeedDB = VersionInfo.GetVersion(webVersionInfoDB.current_version) > (VersionInfo.GetVersion(localVersionInfoDB.current_version)) || localVersionInfoDB.file_url != webVersionInfoDB.file_url;
-            if (IsUpateNeedDB)
+            IsUpdateNeedDB = VersionInfo.GetVersion(webVersionInfoDB.current_version) > (VersionInfo.GetVersion(localVersionInfoDB.current_version)) || localVersionInfoDB.file_url != webVersionInfoDB.file_url;
+            if (IsUpdateNeedDB)
             {
                 Debug.Log("새로운 버전이 있습니다. 업데이트 필요.");
                 yield return StartCoroutine(DownloadFile(webVersionInfoDB.file_url, webVersionInfoDB.file_name, "*.db", (ret) =>
@@ -140,7 +140,7 @@ public class VersionDownloader : MonoBehaviour
             if (IsPatchOk)
             {
                 ModelManager.Instance.LocalVersionInfoDB.Set(webVersionInfoDB);
-                if (IsUpateNeedDB)
+                if (IsUpdateNeedDB)
                 {
                     FileUtil.writeStringToFile(jsonText, "db_info.json");
                 }
@@ -171,10 +171,10 @@ public class VersionDownloader : MonoBehaviour
             Debug.Log("받은 JSON: " + jsonText);
             Root webVersion = JsonUtility.FromJson<Root>(jsonText);
             var localVersion = ModelManager.Instance.LocalVersion.Get();
-            IsUpateNeedDB = VersionInfo.GetVersion(webVersion.image.current_version) > (VersionInfo.GetVersion(localVersion.image.current_version)) || webVersion.image.file_url != localVersion.image.file_url;
-            bool IsUpateNeedFW = VersionInfo.GetVersion(webVersion.firmware.current_version) > (VersionInfo.GetVersion(localVersion.firmware.current_version)) || webVersion.firmware.file_url != localVersion.firmware.file_url;
+            bool IsUpdateNeedIMG = VersionInfo.GetVersion(webVersion.image.current_version) > (VersionInfo.GetVersion(localVersion.image.current_version)) || webVersion.image.file_url != localVersion.image.file_url;
+            bool IsUpdateNeedFW = VersionInfo.GetVersion(webVersion.firmware.current_version) > (VersionInfo.GetVersion(localVersion.firmware.current_version)) || webVersion.firmware.file_url != localVersion.firmware.file_url;
 
-            if (IsUpateNeedDB)
+            if (IsUpdateNeedIMG)
             {
                 Debug.Log("새로운 버전이 있습니다. 업데이트 필요.");
                 yield return StartCoroutine(DownloadFile(webVersion.image.file_url, webVersion.image.file_name, "*.img", (ret) =>
@@ -185,7 +185,7 @@ public class VersionDownloader : MonoBehaviour
                     }
                 }));
             }
-            if (IsUpateNeedFW)
+            if (IsUpdateNeedFW)
             {
                 yield return StartCoroutine(DownloadFile(webVersion.firmware.file_url, webVersion.firmware.file_name, "*.fw", (ret) =>
                 {
@@ -200,7 +200,7 @@ public class VersionDownloader : MonoBehaviour
             {
                 ModelManager.Instance.IsNetwork.Set(true);
                 ModelManager.Instance.LocalVersion.Set(webVersion);
-                if (IsUpateNeedDB | IsUpateNeedFW)
+                if (IsUpdateNeedIMG | IsUpdateNeedFW)
                 {
                     FileUtil.writeStringToFile(jsonText, "fw_info.json");
                 }
