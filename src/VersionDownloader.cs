@@ -228,7 +228,7 @@ public class VersionDownloader : MonoBehaviour
         {
             www.downloadHandler = new DownloadHandlerBuffer();
 
-            var operation = www.SendWebRequest();
+            www.SendWebRequest();
          
             // 진행률 계속 확인
             while (!www.isDone)
