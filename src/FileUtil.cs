@@ -89,8 +89,7 @@ public static class FileUtil
         {
             FileStream fileStream = new FileStream(path, FileMode.Open, FileAccess.Read);
             StreamReader streamReader = new StreamReader(fileStream);
-            var content = "";
-            content = streamReader.ReadToEnd();
+            var content = streamReader.ReadToEnd();
 
             streamReader.Close();
             fileStream.Close();
