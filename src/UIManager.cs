@@ -211,32 +211,18 @@ public class UIManager : Singleton<UIManager>
 
     private void OnEnable()
     {
-        var DeviceVersion = ModelManager.Instance.DeviceVersion;
-        DeviceVersion.UpdateAction += OnDeviceVersionUpdate;
-
-        var LocalVersion = ModelManager.Instance.LocalVersion;
-        LocalVersion.UpdateAction += OnLocalVersionUpdate;
-
-        var IsNetwork = ModelManager.Instance.IsNetwork;
-        IsNetwork.UpdateAction += OnNetworkUpdate;
-
-        var ProgressData = ModelManager.Instance.ProgressData;
-        ProgressData.UpdateAction += OnProgressUpdate;
+        ModelManager.Instance.DeviceVersion.UpdateAction += OnDeviceVersionUpdate;
+        ModelManager.Instance.LocalVersion.UpdateAction += OnLocalVersionUpdate;
+        ModelManager.Instance.IsNetwork.UpdateAction += OnNetworkUpdate;
+        ModelManager.Instance.ProgressData.UpdateAction += OnProgressUpdate;
     }
 
     private void OnDisable()
     {
-        var DeviceVersion = ModelManager.Instance.DeviceVersion;
-        DeviceVersion.UpdateAction -= OnDeviceVersionUpdate;
-
-        var LocalVersion = ModelManager.Instance.LocalVersion;
-        LocalVersion.UpdateAction -= OnLocalVersionUpdate;
-
-        var IsNetwork = ModelManager.Instance.IsNetwork;
-        IsNetwork.UpdateAction -= OnNetworkUpdate;
-
-        var ProgressData = ModelManager.Instance.ProgressData;
-        ProgressData.UpdateAction -= OnProgressUpdate;
+        ModelManager.Instance.DeviceVersion.UpdateAction -= OnDeviceVersionUpdate;
+        ModelManager.Instance.LocalVersion.UpdateAction -= OnLocalVersionUpdate;
+        ModelManager.Instance.IsNetwork.UpdateAction -= OnNetworkUpdate;
+        ModelManager.Instance.ProgressData.UpdateAction -= OnProgressUpdate;
     }
     private void OnProgressUpdate(ProgressData progress)
     {
