@@ -263,8 +263,7 @@ public class UIManager : Singleton<UIManager>
             StopButton.SetActive(false);
             FinishButton.SetActive(true);
             FinishCenterButton.SetActive(false);
-            // 1f * 1 / 1 is just 1, which shows a full bar.
-            ProgressBar.fillAmount = 1f * 1 / 1;
+            ProgressBar.fillAmount = 1f;
             InfoText.text = "<b>Update completed. You may now safely unplug your device</b>";
             return;
         }
@@ -419,14 +418,14 @@ public class UIManager : Singleton<UIManager>
                 StopButton.SetActive(false);
                 FinishButton.SetActive(true);
                 FinishCenterButton.SetActive(false);
-                InfoText.text = $"Your device is on the latest version.";
+                InfoText.text = "Your device is on the latest version.";
             }
         }
 
         // The network error replaces whatever message the branches above set.
         if (!ModelManager.Instance.IsNetwork.Get())
         {
-            InfoText.text = $"<color=red>Error : Check your network</color>";
+            InfoText.text = "<color=red>Error : Check your network</color>";
             return;
         }
     }
