@@ -524,28 +524,28 @@ public class UIManager : Singleton<UIManager>
     /// sends a "###n" mode command with 1 s settles before and after. Then the file goes over
     /// YModem. A failed Send returns false. Each step closes its port however it ends.
     /// </summary>
-    private IEnumerator CoUpdate(bool IsFWUpdateRequired2, bool IsIMGUpdateRequired2, bool IsDBUpdateRequired2)
+    private IEnumerator CoUpdate(bool IsFWUpdate, bool IsIMGUpdate, bool IsDBUpdate)
     {
         var task = Task.Run(() =>
         {
-            if (IsDBUpdateRequired2)
+            if (IsDBUpdate)
             {
                 Debug.Log("2");
 
                 // Takes the first matching file in the patch folder, or null if none exists.
-                string fw = FileUtil.GetPathFileType("patch", "*.db");
+                string filePath = FileUtil.GetPathFileType("patch", "*.db");
 
                 SerialPortManager serialPortManager = new SerialPortManager();
                 try
                 {
                     serialPortManager.Open(SerialPortManager.defaultPortName, 921600);
                     Task.Delay(1000).Wait();
-                    var localversionbuf = System.Text.Encoding.UTF8.GetBytes("###3");
-                    serialPortManager.Write(localversionbuf, 0, localversionbuf.Length);
+                    var commandbuf = System.Text.Encoding.UTF8.GetBytes("###3");
+                    serialPortManager.Write(commandbuf, 0, commandbuf.Length);
                     Task.Delay(1000).Wait();
 
                     YModemSender sender = new YModemSender(serialPortManager, "Course DB");
-                    if (!sender.Send(fw))
+                    if (!sender.Send(filePath))
                     {
                         Debug.Log("error");
                         return false;
@@ -563,23 +563,23 @@ public class UIManager : Singleton<UIManager>
             }
 
 
-            if (IsIMGUpdateRequired2)
+            if (IsIMGUpdate)
             {
                 Debug.Log("5");
 
-                string fw = FileUtil.GetPathFileType("patch", "*.img");
+                string filePath = FileUtil.GetPathFileType("patch", "*.img");
 
                 SerialPortManager serialPortManager = new SerialPortManager();
                 try
                 {
                     serialPortManager.Open(SerialPortManager.defaultPortName, 921600);
                     Task.Delay(1000).Wait();
-                    var localversionbuf = System.Text.Encoding.UTF8.GetBytes("###2");
-                    serialPortManager.Write(localversionbuf, 0, localversionbuf.Length);
+                    var commandbuf = System.Text.Encoding.UTF8.GetBytes("###2");
+                    serialPortManager.Write(commandbuf, 0, commandbuf.Length);
                     Task.Delay(1000).Wait();
 
                     YModemSender sender = new YModemSender(serialPortManager, "IMG");
-                    if (!sender.Send(fw))
+                    if (!sender.Send(filePath))
                     {
                         Debug.Log("error");
                         return false;
@@ -596,22 +596,22 @@ public class UIManager : Singleton<UIManager>
                 return false;
             }
 
-            if (IsFWUpdateRequired2)
+            if (IsFWUpdate)
             {
                 Debug.Log("6");
 
-                string fw = FileUtil.GetPathFileType("patch", "*.fw");
+                string filePath = FileUtil.GetPathFileType("patch", "*.fw");
                 SerialPortManager serialPortManager = new SerialPortManager();
                 try
                 {
                     serialPortManager.Open(SerialPortManager.defaultPortName, 921600);
-                    var localversionbuf = System.Text.Encoding.UTF8.GetBytes("###1");
+                    var commandbuf = System.Text.Encoding.UTF8.GetBytes("###1");
                     Task.Delay(1000).Wait();
-                    serialPortManager.Write(localversionbuf, 0, localversionbuf.Length);
+                    serialPortManager.Write(commandbuf, 0, commandbuf.Length);
                     Task.Delay(1000).Wait();
 
                     YModemSender sender = new YModemSender(serialPortManager, "Firmware");
-                    if (!sender.Send(fw))
+                    if (!sender.Send(filePath))
                     {
                         Debug.Log("error");
                         return false;
