@@ -107,7 +107,6 @@ public class VersionDownloader : MonoBehaviour
     {
         bool IsPatchOk = true;
         string jsonText;
-        bool IsUpdateNeedDB;
         using (UnityWebRequest request = UnityWebRequest.Get(dbInfoUrl))
         {
             yield return request.SendWebRequest();
@@ -125,7 +124,7 @@ public class VersionDownloader : MonoBehaviour
 
             VersionInfo webVersionInfoDB = JsonUtility.FromJson<VersionInfo>(jsonText);
             var localVersionInfoDB = ModelManager.Instance.LocalVersionInfoDB.Get();
-            IsUpdateNeedDB = VersionInfo.GetVersion(webVersionInfoDB.current_version) > (VersionInfo.GetVersion(localVersionInfoDB.current_version)) || localVersionInfoDB.file_url != webVersionInfoDB.file_url;
+            bool IsUpdateNeedDB = VersionInfo.GetVersion(webVersionInfoDB.current_version) > (VersionInfo.GetVersion(localVersionInfoDB.current_version)) || localVersionInfoDB.file_url != webVersionInfoDB.file_url;
             if (IsUpdateNeedDB)
             {
                 Debug.Log("새로운 버전이 있습니다. 업데이트 필요.");
